@@ -98,11 +98,16 @@ namespace CheckDevice
 
                 LoadDriver();
 
-                // Bus 0, device 0, function 0 is the host bridge. The return value is ignored, so
-                // a failed read is detected only by m_Data staying 0.
-                ReadPciDword(i, j, k, mOffset, ref m_Data);
-
-                UnloadDriver();
+                try
+                {
+                    // Bus 0, device 0, function 0 is the host bridge. The return value is ignored, so
+                    // a failed read is detected only by m_Data staying 0.
+                    ReadPciDword(i, j, k, mOffset, ref m_Data);
+                }
+                finally
+                {
+                    UnloadDriver();
+                }
 
                 // Exit code 1 only when the dword matches one of the two known values exactly. Any
                 // other value, including the initial 0 left by a failed read, gives 0.

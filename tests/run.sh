@@ -24,5 +24,12 @@ check "0x20878086 at 0x2c" 1 20878086
 check "another dword" 0 12348086
 check "failed read" 0
 
+# A read that throws (SparkIO.dll missing) still unloads the driver; this ECIO.dll prints its calls.
+mkdir "$tree/bin"; cp -r src/bin/Debug/net10.0/. "$tree/bin"; rm "$tree/bin/SparkIO.dll.so"
+printf '#include <stdio.h>\nvoid LoadDriver(void){fputs("load ",stderr);}\nvoid UnloadDriver(void){fputs("unload",stderr);}\n' \
+  | cc -shared -fPIC -x c -o "$tree/bin/ECIO.dll.so" -
+calls=$(dotnet "$tree/bin/CheckDevice.dll" 2>&1)
+if [ "$calls" = "load unload" ]; then passed=$((passed + 1)); else failed=$((failed + 1)); echo "FAIL: read throws: calls '$calls'"; fi
+
 echo "$passed passed, $failed failed"
 [ "$failed" = 0 ]
