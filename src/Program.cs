@@ -81,9 +81,9 @@ namespace CheckDevice
         {
             int ReturnValue = 0;
 
-            byte i = 0;
-            byte j = 0;
-            byte k = 0;
+            byte bus = 0;
+            byte device = 0;
+            byte function = 0;
 
             UInt32 mOffset = 0x2c;
 
@@ -102,7 +102,7 @@ namespace CheckDevice
                 {
                     // Bus 0, device 0, function 0 is the host bridge. The return value is ignored, so
                     // a failed read is detected only by m_Data staying 0.
-                    ReadPciDword(i, j, k, mOffset, ref m_Data);
+                    ReadPciDword(bus, device, function, mOffset, ref m_Data);
                 }
                 finally
                 {
