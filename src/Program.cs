@@ -27,11 +27,7 @@ namespace CheckDevice
 
         static int Main(string[] args)
         {
-            int ReturnCheck = 0;
-
-            ReturnCheck = CheckSSID();
-
-            return ReturnCheck;
+            return CheckSSID();
         }
 
         private static bool CheckME()
